@@ -59,20 +59,20 @@ namespace AutoCADInstaller
            // For example, "C:\Users\name\AppData\Local" splits into five parts. Part 2, the user's
            // own folder, is skipped, so the path can be reused under every user folder.
            string[] sarray = folderPath.Split(Convert.ToChar(@"\"));
+           logicalDrive = sarray[0];
 
-           // Any other depth leaves both full paths empty.
+           // Any other depth, such as the system account's, keeps "Users", "AppData" and "Local".
            if (sarray.Length == 5)
            {
-               logicalDrive = sarray[0];
                usersPath = sarray[1];
                appDataPath =  sarray[3];
                localPath = sarray[4];
-
-               usersFullPath = logicalDrive + @"\" + usersPath;
-               // For example, this gives "AppData\Local\Autodesk\...\Template", which is relative
-               // to each user folder.
-               localFullPath = appDataPath + @"\" + localPath + relativePath;
            }
+
+           usersFullPath = logicalDrive + @"\" + usersPath;
+           // For example, this gives "AppData\Local\Autodesk\...\Template", which is relative
+           // to each user folder.
+           localFullPath = appDataPath + @"\" + localPath + relativePath;
         }
 
         private void CopyFiles()
@@ -100,7 +100,7 @@ namespace AutoCADInstaller
         private void CopyFile(string userRelativePath, string embeddedResourceFile)
         {
             string assemblyName = this.GetType().Assembly.GetName().Name;
-            Stream s = GetEmbeddedFile(assemblyName, embeddedResourceFile);
+            using (Stream s = GetEmbeddedFile(assemblyName, embeddedResourceFile))
             // FileMode.Create overwrites a template that is already there.
             using (var fileStream = new FileStream( userRelativePath + @"\" + embeddedResourceFile, FileMode.Create, FileAccess.Write)) {
                 var bytesInStream = new byte[32768];
@@ -109,7 +109,6 @@ namespace AutoCADInstaller
                     fileStream.Write(bytesInStream, 0, bytesRead);
                 }
             }
-            s.Close();
         }
 
         private static Stream GetEmbeddedFile(string assemblyName, string fileName)
@@ -176,12 +175,16 @@ namespace AutoCADInstaller
 
                                 SetRegistryTemplate(regPropKey);
                                 SetRegistryACAD(regPropKey);
+                                regPropKey?.Close();
                             }
+                            regProfilesKey.Close();
                         }
                         catch (Exception) { }
                         #endregion
                     }
+                    regKey.Close();
                 }
+                regInstalledProducts.Close();
             }
         }
      

@@ -48,6 +48,14 @@ namespace AutoCADInstaller
                 }
             }
             Assert.Empty(Directory.GetFiles(drive + @"\Users\carol", "*", SearchOption.AllDirectories));
+
+            // The system account's local folder is deeper than five parts, yet reaches the same users.
+            File.WriteAllText(drive + @"\Users\alice\" + templatePath + @"\EP.dwt", "stale");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", drive + @"\Windows\system32\config\systemprofile\AppData\Local");
+
+            Program.Main(new[] { installationPath });
+
+            Assert.Equal(Embedded("EP.dwt"), File.ReadAllBytes(drive + @"\Users\alice\" + templatePath + @"\EP.dwt"));
         }
 
         [Fact]
