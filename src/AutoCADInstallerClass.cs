@@ -118,8 +118,7 @@ namespace AutoCADInstaller
                 Assembly assembly = Assembly.Load(assemblyName);
                 // The manifest resource name is the assembly name, a dot, then the file name, e.g.
                 // "<assembly>.EP.dwt".
-                Stream stream = assembly.GetManifestResourceStream(assemblyName + "." + fileName);
-                return stream;
+                return assembly.GetManifestResourceStream(assemblyName + "." + fileName);
             }
             catch (System.Exception ex)
             {
