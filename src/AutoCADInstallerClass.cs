@@ -97,12 +97,12 @@ namespace AutoCADInstaller
             }
         }
 
-        private void CopyFile(string userRelativePath, string embeddedResourceFile)
+        private void CopyFile(string templateDirectory, string embeddedResourceFile)
         {
             string assemblyName = this.GetType().Assembly.GetName().Name;
             using (Stream s = GetEmbeddedFile(assemblyName, embeddedResourceFile))
             // FileMode.Create overwrites a template that is already there.
-            using (var fileStream = new FileStream( userRelativePath + @"\" + embeddedResourceFile, FileMode.Create, FileAccess.Write)) {
+            using (var fileStream = new FileStream( templateDirectory + @"\" + embeddedResourceFile, FileMode.Create, FileAccess.Write)) {
                 var bytesInStream = new byte[32768];
                 int bytesRead;
                 while ((bytesRead = s.Read(bytesInStream, 0, bytesInStream.Length)) > 0) {
